@@ -397,11 +397,11 @@ namespace HelResurrection
                 : Quaternion.Euler(0f, 0f, 180f);
             if (headLocal.HasValue)
             {
-                var head = body.transform.TransformPoint(headLocal.Value);
+                var headPoint = body.transform.TransformPoint(headLocal.Value);
                 var chest = body.transform.TransformPoint(localCenter);
                 // If the head ends up toward -z from the body's centre, the body turns 180° about
                 // y so the head faces +z.
-                if (head.z < chest.z)
+                if (headPoint.z < chest.z)
                     body.transform.localRotation = Quaternion.Euler(0f, 180f, 0f) * body.transform.localRotation;
             }
             body.transform.localRotation = Quaternion.Euler(180f, 0f, 0f) * body.transform.localRotation;

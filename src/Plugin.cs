@@ -66,7 +66,7 @@ public sealed class Plugin : BaseUnityPlugin
         Client.Reset();
         RitualAudio.Destroy();
         ChamberMusic.Destroy();
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Id);
         Overlay.Destroy();
     }
 
