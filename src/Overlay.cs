@@ -32,8 +32,8 @@ Text text=rect.gameObject.AddComponent<Text>();text.font=GUIManager.Instance.Ave
 }
 static RectTransform Rect(string name,Transform parent,Vector2 size){RectTransform r=new GameObject(name,typeof(RectTransform)).GetComponent<RectTransform>();r.SetParent(parent,false);r.anchorMin=r.anchorMax=new Vector2(.5f,.5f);r.sizeDelta=size;return r;}
 public static void Draw(){
-// The panel exists only while waiting at the grave or inside the chamber.
-if(!Client.Waiting&&!Client.InChamber){if(root)root.SetActive(false);return;}
+// The panel exists only while waiting at the grave, praying at one, or inside the chamber.
+if(!Client.Waiting&&!Client.InChamber&&Client.Progress<=0f){if(root)root.SetActive(false);return;}
 // Creation waits until the HUD and the font are available.
 if(!Hud.instance||!(bool)GUIManager.Instance.AveriaSerif)return;
 if(!root){
