@@ -47,14 +47,18 @@ public sealed class Game : MonoBehaviour
     private bool m_requestRespawn;
     private float m_respawnWait, m_respawnDelay;
 
-    private void Awake() => instance = this;
+    // A player joining the world spawns at once.
+    private void Awake()
+    {
+        instance = this;
+        m_requestRespawn = m_playerProfile != null;
+        UpdateRespawn(0);
+    }
 
     private void OnDestroy()
     {
         if (instance == this) instance = null;
     }
-
-    private void Start() => m_requestRespawn = m_playerProfile != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RequestRespawn(float delay, bool afterDeath = false)
@@ -64,11 +68,13 @@ public sealed class Game : MonoBehaviour
         m_respawnDelay = delay;
     }
 
-    private void Update()
+    private void Update() => UpdateRespawn(Time.deltaTime);
+
+    private void UpdateRespawn(float dt)
     {
         if (!m_requestRespawn) return;
-        m_respawnWait += Time.deltaTime;
-        if (m_respawnWait < m_respawnDelay || !FindSpawnPoint(out var point, out _, Time.deltaTime)) return;
+        m_respawnWait += dt;
+        if (m_respawnWait < m_respawnDelay || !FindSpawnPoint(out var point, out _, dt)) return;
         m_requestRespawn = false;
         SpawnPlayer(point);
     }
