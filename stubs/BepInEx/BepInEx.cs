@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx plug-in loader's API: the plug-in attributes, the plug-in base class and its logger.
-// The loading itself is the host's part (example/).
+// The loading itself is the host's part (example/), which reads the attributes' arguments.
 using System;
 using System.Reflection;
 using BepInEx.Logging;
@@ -12,14 +12,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -33,12 +29,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -46,10 +37,7 @@ namespace BepInEx
     {
         public BepInIncompatibility(string IncompatibilityGUID)
         {
-            this.IncompatibilityGUID = IncompatibilityGUID;
         }
-
-        public string IncompatibilityGUID { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -67,13 +55,14 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
 
-        public string SourceName { get; }
-        public void LogInfo(object data) => Wire.Log.Write($"[Info   :{SourceName}] {data}");
-        public void LogWarning(object data) => Wire.Log.Write($"[Warning:{SourceName}] {data}");
+        public void LogInfo(object data) => Wire.Log.Write($"[Info :{sourceName}] {data}");
+        public void LogWarning(object data) => Wire.Log.Write($"[Warning:{sourceName}] {data}");
     }
 }

@@ -35,12 +35,7 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforcement, VersionStrictness strictness)
         {
-            EnforceModOnClients = enforcement;
-            EnforceSameVersion = strictness;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 

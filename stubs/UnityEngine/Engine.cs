@@ -13,14 +13,12 @@ namespace UnityEngine
         internal static readonly List<Object> Doomed = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         public static readonly HashSet<KeyCode> Keys = new HashSet<KeyCode>();
-        public static int FrameCount { get; private set; }
 
         // What a renderer last drew with: fog on, its colour and density, and the ambient light.
         public static (bool fog, Color fogColor, float fogDensity, Color ambient) Rendered { get; private set; }
 
         public static void Frame()
         {
-            FrameCount++;
             foreach (var b in Behaviours.ToArray())
                 if (Ready(b) && !b.started)
                 {
@@ -152,8 +150,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => Wire.Clock.Delta;
         public static float time => unscaledTime;
         public static float deltaTime => Wire.Clock.Delta;
-        public static float fixedDeltaTime => Wire.Clock.Delta;
-        public static int frameCount => Engine.FrameCount;
     }
 
     public enum KeyCode
@@ -175,10 +171,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Wire.Log.Write("[Info   :Unity] " + message);
-        public static void LogWarning(object message) => Wire.Log.Write("[Warning:Unity] " + message);
-        public static void LogError(object message) => Wire.Log.Write("[Error  :Unity] " + message);
-        public static void LogException(Exception e) => Wire.Log.Write("[Error  :Unity] " + e);
+        public static void LogException(Exception e) => Wire.Log.Write("[Error:Unity] " + e);
     }
 
     public static class LayerMask

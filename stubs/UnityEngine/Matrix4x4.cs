@@ -3,17 +3,16 @@ using System;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public static Matrix4x4 zero => new();
         public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        public float this[int row, int column]
+        private float this[int row, int column]
         {
             get => this[row + column * 4];
             set => this[row + column * 4] = value;
@@ -55,9 +54,8 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
-        public void SetColumn(int index, Vector4 column)
+        private void SetColumn(int index, Vector4 column)
         {
             this[0, index] = column.x;
             this[1, index] = column.y;
@@ -76,18 +74,6 @@ namespace UnityEngine
                 }
             }
             return m;
-        }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return MultiplyPoint3x4(p) / w;
         }
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
@@ -113,8 +99,6 @@ namespace UnityEngine
             }
         }
 
-        public float determinant => (float)Determinant(out _);
-
         // Inverse by cofactors (in double); the zero matrix when singular, as in Unity.
         public Matrix4x4 inverse
         {
@@ -137,23 +121,6 @@ namespace UnityEngine
             }
         }
 
-        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
-
-        public Vector3 lossyScale => new(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = v.x;
-            m.m13 = v.y;
-            m.m23 = v.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
-
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Matrix4x4 m = new();
@@ -162,30 +129,6 @@ namespace UnityEngine
             m.SetColumn(2, q * new Vector3(0f, 0f, s.z));
             m.SetColumn(3, new Vector4(pos.x, pos.y, pos.z, 1f));
             return m;
-        }
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (!this[i].Equals(other[i]))
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-
-        public override int GetHashCode()
-        {
-            HashCode h = new();
-            for (int i = 0; i < 16; i++)
-            {
-                h.Add(this[i]);
-            }
-            return h.ToHashCode();
         }
 
         // Cofactor matrix C (C[row * 4 + column]) and determinant, by expansion along the first row.

@@ -23,7 +23,6 @@ namespace UnityEngine
     public struct CombineInstance
     {
         public Mesh mesh;
-        public int subMeshIndex;
         public Matrix4x4 transform;
     }
 
@@ -87,7 +86,6 @@ namespace UnityEngine
         }
 
         public int vertexCount => positions.Length;
-        public int blendShapeCount => shapes.Count;
 
         public int subMeshCount
         {

@@ -115,7 +115,6 @@ namespace UnityEngine
 
         public Transform transform => t;
         public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (t.parent is null || t.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)

@@ -1,10 +1,9 @@
 // Stand-in for Unity's Quaternion (UnityEngine.Quaternion): rotations with Unity's left-handed, z-x-y Euler conventions.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -23,37 +22,8 @@ namespace UnityEngine
 
         // Unity applies z first, then x, then y.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Rotation matrix R = Ry * Rx * Rz: R12 = -sin x, (R10, R11) = cos x (sin z, cos z), (R02, R22) = cos x (sin y, cos y).
-                double qx = x, qy = y, qz = z, qw = w;
-                double n = qx * qx + qy * qy + qz * qz + qw * qw;
-                double s = n > 0.0 ? 2.0 / n : 0.0;
-                double r00 = 1.0 - s * (qy * qy + qz * qz), r02 = s * (qx * qz + qw * qy);
-                double r10 = s * (qx * qy + qw * qz), r11 = 1.0 - s * (qx * qx + qz * qz), r12 = s * (qy * qz - qw * qx);
-                double r20 = s * (qx * qz - qw * qy), r22 = 1.0 - s * (qx * qx + qy * qy);
-                double cosX = Math.Sqrt(r10 * r10 + r11 * r11);
-                double ex = Math.Atan2(-r12, cosX), ey, ez;
-                if (cosX > 1e-6)
-                {
-                    ey = Math.Atan2(r02, r22);
-                    ez = Math.Atan2(r10, r11);
-                }
-                else
-                {
-                    // Gimbal lock: only y - z (or y + z) is defined, so z is set to 0.
-                    ey = Math.Atan2(-r20, r00);
-                    ez = 0.0;
-                }
-                return new Vector3(Degrees(ex), Degrees(ey), Degrees(ez));
-            }
-        }
-
-        public Quaternion normalized
+        private Quaternion normalized
         {
             get
             {
@@ -79,13 +49,7 @@ namespace UnityEngine
             return n > 0f ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : q;
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-            return dot > 1f - 1e-6f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
+        private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
@@ -116,7 +80,7 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 f = forward.normalized;
-            if (f == Vector3.zero)
+            if (f.sqrMagnitude == 0f)
             {
                 return identity;
             }
@@ -134,7 +98,7 @@ namespace UnityEngine
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
             Vector3 a = fromDirection.normalized, b = toDirection.normalized;
-            if (a == Vector3.zero || b == Vector3.zero)
+            if (a.sqrMagnitude == 0f || b.sqrMagnitude == 0f)
             {
                 return identity;
             }
@@ -167,21 +131,6 @@ namespace UnityEngine
             Vector3 u = new(q.x, q.y, q.z);
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
-        }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-
-        private static float Degrees(double radians)
-        {
-            double d = radians * (180.0 / Math.PI) % 360.0;
-            float f = (float)(d < 0.0 ? d + 360.0 : d);
-            return f >= 360f ? f - 360f : f;
         }
 
         // Rotation whose matrix has the orthonormal columns r, u, f.

@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var value) ? (Color)value : default;
         public void Clear() => values.Clear();
     }
 
@@ -115,8 +114,6 @@ namespace UnityEngine
             if (index >= weights.Length) Array.Resize(ref weights, index + 1);
             weights[index] = value;
         }
-
-        public float GetBlendShapeWeight(int index) => index < weights.Length ? weights[index] : 0;
 
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
@@ -240,10 +237,8 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => values.TryGetValue(name, out var value) ? value as Texture : null;
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var value) && value is float f ? f : 0;
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 }

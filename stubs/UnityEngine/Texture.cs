@@ -78,7 +78,7 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        private Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
         public Color GetPixelBilinear(float u, float v)
         {

@@ -74,7 +74,6 @@ public sealed class ZDO
     public Vector3 GetPosition() => new Vector3(record.Position.X, record.Position.Y, record.Position.Z);
     public void SetPosition(Vector3 position) => record.Position = new System.Numerics.Vector3(position.x, position.y, position.z);
     public long GetOwner() => record.Owner;
-    public void SetOwner(long uid) => record.Owner = uid;
     public bool IsOwner() => ZDOMan.instance != null && record.Owner == ZDOMan.instance.m_sessionID;
 }
 
