@@ -18,7 +18,7 @@ public sealed class PlayerProfile
         m_playerID = id;
     }
 
-    public string GetName() => m_playerName;
+    internal string GetName() => m_playerName;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveLogoutPoint()
