@@ -57,10 +57,11 @@ public sealed class GameHost : Wire.IGameHost
 
     private static void Part(Transform parent, string name, Vector3 position, Vector3 scale, string shader)
     {
-        var part = Make(name, parent, typeof(MeshFilter), typeof(MeshRenderer));
+        var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        part.name = name;
+        part.transform.SetParent(parent, false);
         part.transform.localPosition = position;
         part.transform.localScale = scale;
-        part.GetComponent<MeshFilter>().sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
         part.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find(shader));
     }
 
