@@ -404,7 +404,7 @@ namespace HelResurrection
                 if (headPoint.z < chest.z)
                     body.transform.localRotation = Quaternion.Euler(0f, 180f, 0f) * body.transform.localRotation;
             }
-            body.transform.localRotation = Quaternion.Euler(180f, 0f, 0f) * body.transform.localRotation;
+            body.transform.localRotation = Quaternion.Euler(0f, 0f, 180f) * body.transform.localRotation;
             bounds = renderers[0].bounds;
             foreach (var renderer in renderers) bounds.Encapsulate(renderer.bounds);
             // Bounds are measured again after each transform change. A 2.15-unit slab length

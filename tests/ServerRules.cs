@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // The server's checks on what clients send, and the client's check on the soul list, run on a server session of
+    // The server's checks on what clients send, the client's check on the soul list and its bodies on the altars, run on a server session of
     // the game stand-in with the characters and graves written straight onto the wire.
     public sealed class ServerRules : IDisposable
     {
@@ -167,6 +167,21 @@ namespace Tests
             Put(bo, new Vector3(-5.2f, 501, -7.9f));
             for (var i = 0; i < 5; i++) Send(Bo, 2, bo, grave);
             Assert.DoesNotContain(Replies(Bo), r => r.kind == 7 && r.progress >= 0);
+        }
+
+        [Fact]
+        public void AWaitingSoulLiesOnItsAltarWithItsHeadTowardTheHeadstone()
+        {
+            Client.Souls[grave] = new Client.Soul { Grave = grave, Dead = dead, Slot = 0 };
+            Chamber.Create(new Vector3(0, 500, 0), dead);
+            host.Frame();
+            Chamber.Pose();
+            var body = Chamber.Root.GetComponentsInChildren<MeshFilter>().Single(f => f.name == "SoulMesh");
+            // The stand-in's body mesh holds four corners a bone, hips first and the head third; the headstone is at +z.
+            var vertices = body.sharedMesh.vertices.Select(v => body.transform.TransformPoint(v)).ToArray();
+            Assert.True(vertices[8].z > vertices[0].z + 0.5f);
+            Client.Souls.Clear();
+            Chamber.Destroy();
         }
 
         [Fact]
