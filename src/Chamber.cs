@@ -125,8 +125,7 @@ namespace HelResurrection
             if (GameCamera.instance && !GameCamera.instance.GetComponent<HelAtmosphere>())
                 GameCamera.instance.gameObject.AddComponent<HelAtmosphere>();
             // This shifts every root child whose name starts with "Throne" 10 units back,
-            // including the ThroneGlow light. AddHallDetails then moves ThroneGlow another 10, so
-            // it ends at z = 27.9.
+            // including the ThroneGlow light, which ends at z = 17.9 behind the throne.
             foreach (var child in Root.transform.Cast<Transform>().Where(t => t.name.StartsWith("Throne")))
                 child.localPosition += Vector3.forward * 10f;
             // AddHallDetails moves the gate pieces and snaps the pillars to x = ±11 by name. It
@@ -513,7 +512,7 @@ namespace HelResurrection
                     child.localPosition += Vector3.forward * 10f;
                 if (child.name.StartsWith("Pillar"))
                     child.localPosition = new Vector3(Mathf.Sign(child.localPosition.x) * 11f, child.localPosition.y, child.localPosition.z);
-                if (child.name == "HelFaceLight" || child.name == "ThroneGlow")
+                if (child.name == "HelFaceLight")
                     child.localPosition += Vector3.forward * 10f;
             }
             for (var side = -1; side <= 1; side += 2)
