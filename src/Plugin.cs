@@ -8,7 +8,7 @@ using Jotunn.Configs;
 
 namespace HelResurrection;
 
-// Heavy-impact (*): core rewiring of Valheim's player respawn lifecycle.
+// Core rewiring of Valheim's player respawn lifecycle.
 [BepInPlugin(Id, "Hel Resurrection", "0.3.44")]
 [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
 [BepInIncompatibility("org.bepinex.plugins.resurrection")]
