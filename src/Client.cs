@@ -42,8 +42,8 @@ namespace HelResurrection;
 			ChamberEntered = -1;
 			Grave = Plugin.Data(grave).m_uid;
 			Dead = p.GetZDOID();
-			ReturnPoint = Plugin.Data(grave).GetVec3("selbedor.helresurrection.returnFeet", grave.transform.position);
-			Plugin.Data(p).Set("selbedor.helresurrection.waiting", true);
+			ReturnPoint = Plugin.Data(grave).GetVec3(Plugin.ReturnKey, grave.transform.position);
+			Plugin.Data(p).Set(Plugin.WaitingKey, true);
 			nextSend = 0;
 		}
 		public static void Move(Player p, Vector3 point)
@@ -174,7 +174,7 @@ namespace HelResurrection;
 				{
 					int slot = AltarSlot;
 					var p = Player.m_localPlayer;
-					if (p) Plugin.Data(p).Set("selbedor.helresurrection.waiting", false);
+					if (p) Plugin.Data(p).Set(Plugin.WaitingKey, false);
 					StopHold();
 					RespawnGesture.Reset();
 					Revival.Reset();
@@ -195,7 +195,7 @@ namespace HelResurrection;
 				var player = Player.m_localPlayer;
 				if (player)
 				{
-					Plugin.Data(player).Set("selbedor.helresurrection.waiting", false);
+					Plugin.Data(player).Set(Plugin.WaitingKey, false);
 					if (ReturnPoint.HasValue) Move(player, ReturnPoint.Value);
 					player.m_customData.Remove(Recovery);
 				}
@@ -267,7 +267,7 @@ namespace HelResurrection;
 			if (Waiting || InChamber)
 			{
 				Network.Send(Waiting ? 4 : 5, Grave);
-				if (p) { if (Waiting) Plugin.Data(p)?.Set("selbedor.helresurrection.waiting", false); if (ReturnPoint.HasValue) Move(p, ReturnPoint.Value); }
+				if (p) { if (Waiting) Plugin.Data(p)?.Set(Plugin.WaitingKey, false); if (ReturnPoint.HasValue) Move(p, ReturnPoint.Value); }
 			}
 			Reset();
 			RevivePoint = null;
@@ -362,7 +362,7 @@ namespace HelResurrection;
 				else if (Time.unscaledTime >= nextEmote && !p.InEmote()) { p.StartEmote(InChamber ? "kneel" : "despair", true); nextEmote = Time.unscaledTime + 1; }
 				// Inside, progress comes from the server; outside, it fills over 4 seconds of
 				// holding, so after 2 seconds it is 0.5.
-				Progress = InChamber ? ReceivedProgress : Mathf.Clamp01((Time.unscaledTime - holdStart) / 4);
+				Progress = InChamber ? ReceivedProgress : Mathf.Clamp01((Time.unscaledTime - holdStart) / Network.PraySeconds);
 				if (Time.unscaledTime >= nextSend) { nextSend = Time.unscaledTime + .2f; Network.Send(InChamber ? 2 : 1, target); }
 			}
 			else

@@ -66,10 +66,10 @@ if(s.Helper!=ZDOID.None)ZRoutedRpc.instance.InvokeRoutedRPC(s.HelperPeer,Reply,p
 /// </summary>
 static void ClearProgress(Session s){Sound(s,0);if(s.HoldStage==2)ProgressReply(s,-1f);s.HoldStage=0;}
 public static bool Eligible(ZDO grave,out ZDO dead){
-dead=grave==null?null:ZDOMan.instance.GetZDO(grave.GetZDOID("selbedor.helresurrection.waiting"));
+dead=grave==null?null:ZDOMan.instance.GetZDO(grave.GetZDOID(Plugin.WaitingKey));
 // Both links must agree: the grave points at the dead character and the dead character points back
 // at this grave.
-return grave!=null&&dead!=null&&dead.GetBool(ZDOVars.s_dead,false)&&dead.GetBool("selbedor.helresurrection.waiting",false)&&dead.GetZDOID("selbedor.helresurrection.grave")==grave.m_uid;
+return grave!=null&&dead!=null&&dead.GetBool(ZDOVars.s_dead,false)&&dead.GetBool(Plugin.WaitingKey,false)&&dead.GetZDOID(Plugin.GraveKey)==grave.m_uid;
 }
 public static void Receive(long sender,ZPackage pkg){
 if(!ZNet.instance||!ZNet.instance.IsServer())return;
@@ -109,7 +109,7 @@ Session s;
 if(!Sessions.TryGetValue(gid,out s)){
 // Slot is the lowest of 0 to 9 unused by active sessions; First throws once all ten are taken, and
 // the exception is logged below.
-s=new Session{Dead=d,Grave=gid,DeadPeer=sender,Room=ActiveRoomOrAbove(grave.GetPosition()),Slot=Enumerable.Range(0,10).First(i=>Sessions.Values.All(active=>active.Slot!=i)),Return=grave.GetVec3("selbedor.helresurrection.returnFeet",grave.GetPosition())};
+s=new Session{Dead=d,Grave=gid,DeadPeer=sender,Room=ActiveRoomOrAbove(grave.GetPosition()),Slot=Enumerable.Range(0,10).First(i=>Sessions.Values.All(active=>active.Slot!=i)),Return=grave.GetVec3(Plugin.ReturnKey,grave.GetPosition())};
 Sessions.Add(gid,s);members[sender]=new Member{Character=d,Return=s.Return,Room=s.Room,Seen=Time.unscaledTime};SendRoster();
 }
 s.DeadSeen=Time.unscaledTime;
