@@ -59,8 +59,7 @@ public static class ChamberMusic
 				source.Play();
 				entering = true;
 			}
-			float volume = MusicMan.m_masterMusicVolume;
-			source.volume = gain * Mathf.Clamp01(volume);
+			source.volume = gain * Mathf.Clamp01(MusicMan.m_masterMusicVolume);
 			// Hold the vanilla music manager's sources muted while the chamber track plays.
 			if (MusicMan.instance)
 				foreach (var audio in MusicMan.instance.GetComponentsInChildren<AudioSource>(true))

@@ -119,8 +119,7 @@ namespace HelResurrection;
 				else if (kind == 4 && InChamber && !Waiting && Grave == grave) lastServer = Time.unscaledTime;
 				else if (kind == 7 && InChamber && !RescueComplete && Grave == grave && Dead == dead)
 				{
-					float rescue = pkg.ReadSingle();
-					Revival.Receive(rescue, pkg.ReadDouble(), Time.unscaledTime);
+					Revival.Receive(pkg.ReadSingle(), pkg.ReadDouble(), Time.unscaledTime);
 				}
 				else if (kind == 6 && InChamber && !Waiting && Grave == grave && Dead == dead)
 				{
@@ -172,7 +171,6 @@ namespace HelResurrection;
 				if (!Waiting) return;
 				if (revived)
 				{
-					int slot = AltarSlot;
 					var p = Player.m_localPlayer;
 					if (p) Plugin.Data(p).Set(Plugin.WaitingKey, false);
 					StopHold();
@@ -181,7 +179,7 @@ namespace HelResurrection;
 					Waiting = false;
 					// Respawn the revived player at its altar inside the chamber.
 					RescueComplete = SpawningInHel = true;
-					RevivePoint = Room + Chamber.AltarPosition(slot) + Vector3.up * 0.2f;
+					RevivePoint = Room + Chamber.AltarPosition(AltarSlot) + Vector3.up * 0.2f;
 					// Hide the old corpse locally.
 					Chamber.HideBody(Grave);
 					// AllowRespawn is true only during RequestRespawn, and the finally block

@@ -923,7 +923,7 @@ namespace HelResurrection
                 skin.sharedMaterials = new[] { native }.Select(original =>
                 {
                     var material = Material(native, inner ? new Color(.018f, .004f, .005f) : Color.white);
-                    material.mainTexture = inner ? Texture2D.whiteTexture : (Texture)avatarTexture;
+                    material.mainTexture = inner ? Texture2D.whiteTexture : avatarTexture;
                     for (var property = 0; property < material.shader.GetPropertyCount(); property++)
                     {
                         var name = material.shader.GetPropertyName(property);

@@ -35,7 +35,7 @@ public static void Draw(){
 // The panel exists only while waiting at the grave, praying at one, or inside the chamber.
 if(!Client.Waiting&&!Client.InChamber&&Client.Progress<=0f){if(root)root.SetActive(false);return;}
 // Creation waits until the HUD and the font are available.
-if(!Hud.instance||!(bool)GUIManager.Instance.AveriaSerif)return;
+if(!Hud.instance||!GUIManager.Instance.AveriaSerif)return;
 if(!root){
 root=new GameObject("HelResurrectionOverlay",typeof(RectTransform),typeof(Canvas),typeof(CanvasScaler));
 root.GetComponent<Canvas>().renderMode=RenderMode.ScreenSpaceOverlay;root.GetComponent<Canvas>().sortingOrder=100;

@@ -28,7 +28,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     public static ZDO Data(Component c)
     {
-        return (bool)c ? c.GetComponent<ZNetView>()?.GetZDO() : null;
+        return c ? c.GetComponent<ZNetView>()?.GetZDO() : null;
     }
 
     void Awake()
