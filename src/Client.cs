@@ -250,14 +250,14 @@ namespace HelResurrection;
 		{
 			// A waiting soul that cancels takes the normal respawn path instead of this exit.
 			if (Waiting) { Respawn(false); return; }
-			var room = Grave;
+			var grave = Grave;
 			bool wasInChamber = InChamber;
 			var p = Player.m_localPlayer;
 			if (p && ReturnPoint.HasValue) { Land(p, ReturnPoint.Value); p.m_customData.Remove(Recovery); }
 			Reset();
 			// The grave id is copied before Reset clears it, so that the leave message still names
 			// the room.
-			if (wasInChamber) Network.Send(5, room);
+			if (wasInChamber) Network.Send(5, grave);
 		}
 		public static void PrepareLogout()
 		{

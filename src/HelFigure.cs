@@ -38,7 +38,7 @@ namespace HelResurrection
             ["Another visit. Tell me, what could you possibly want badly enough to return?", "The mortal returns. I had hoped you would make better use of your remaining years.", "Has Odin sent you back? Or must I blame your curiosity?", "Are you here for yourself this time? Or for someone you cannot bear to lose?"];
         private static readonly List<int> remainingReturns = [];
         private static int lastReturn = -1;
-        private readonly List<(Transform shoulder, Transform elbow, Transform hand, Vector3 target, Vector3 pole, Quaternion restingHand)> restingLegs = [];
+        private readonly List<(Transform thigh, Transform shin, Transform foot, Vector3 target, Vector3 pole, Quaternion restingFoot)> restingLegs = [];
         private readonly List<(Transform shoulder, Transform elbow, Transform hand, Vector3 target, Vector3 pole, Quaternion restingHand)> restingArms = [];
         private AudioSource dialogue;
         public int LastVoiceIndex { get; private set; } = -2;
@@ -168,7 +168,7 @@ namespace HelResurrection
             if (!prefab) return;
             var armorMaterial = prefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_armorMaterial;
             var textures = name.Contains("Chest") ? new[] { "_ChestTex", "_ChestBumpMap", "_ChestMetal" } : name.Contains("Legs") ? new[] { "_LegsTex", "_LegsBumpMap", "_LegsMetal" } : Array.Empty<string>();
-            if (armorMaterial) foreach (var name2 in textures) if (armorMaterial.HasProperty(name2) && body.sharedMaterial.HasProperty(name2)) body.sharedMaterial.SetTexture(name2, armorMaterial.GetTexture(name2));
+            if (armorMaterial) foreach (var property in textures) if (armorMaterial.HasProperty(property) && body.sharedMaterial.HasProperty(property)) body.sharedMaterial.SetTexture(property, armorMaterial.GetTexture(property));
             foreach (Transform attach in prefab.transform)
             {
                 if (attach.name != "attach_skin" && attach.name != "attach") continue;
@@ -291,7 +291,7 @@ namespace HelResurrection
             if (metal.HasProperty("_MainTex")) metal.SetTexture("_MainTex", Texture2D.grayTexture);
             if (metal.HasProperty("_EmissionColor")) metal.SetColor("_EmissionColor", Color.black);
             var bandMesh = new Mesh { name = "HelCrownBand" };
-            var vertices2 = new List<Vector3>();
+            var bandVertices = new List<Vector3>();
             var indices = new List<int>();
             for (var i = 0; i < 24; i++)
             {
@@ -300,7 +300,7 @@ namespace HelResurrection
                 // and inner top. Inner corners are at 0.92 of the radius, and the band is 2.5 cm
                 // tall.
                 foreach (var edge in new[] { new Vector2(1, 0), new Vector2(1, .025f), new Vector2(.92f, 0), new Vector2(.92f, .025f) })
-                    vertices2.Add(new(Mathf.Sin(angle) * radiusX * edge.x, edge.y, Mathf.Cos(angle) * radiusZ * edge.x));
+                    bandVertices.Add(new(Mathf.Sin(angle) * radiusX * edge.x, edge.y, Mathf.Cos(angle) * radiusZ * edge.x));
             }
             for (var i = 0; i < 24; i++)
             {
@@ -315,7 +315,7 @@ namespace HelResurrection
                     indices.AddRange(new[] { outer + a, next + a, outer + b, outer + b, next + a, next + b });
                 }
             }
-            bandMesh.SetVertices(vertices2);
+            bandMesh.SetVertices(bandVertices);
             bandMesh.SetTriangles(indices, 0);
             bandMesh.RecalculateNormals();
             bandMesh.RecalculateBounds();
@@ -542,12 +542,12 @@ namespace HelResurrection
                 // layer on top of the current pose.
                 headRest = head.localRotation;
                 chestRest = chest.localRotation;
-                foreach (var (shoulder, elbow, hand, target, pole, restingHand) in restingLegs)
+                foreach (var (thigh, shin, foot, target, pole, restingFoot) in restingLegs)
                 {
-                    SolveArm(shoulder, elbow, hand, target, pole);
+                    SolveArm(thigh, shin, foot, target, pole);
                     // The feet keep the rotation they were given at setup, whatever the leg solve
                     // does.
-                    hand.rotation = restingHand;
+                    foot.rotation = restingFoot;
                 }
             }
             // The imported avatar breathes 9× more strongly than the built-in body.
@@ -556,26 +556,26 @@ namespace HelResurrection
             chest.localRotation = chestRest;
             if (ImportedAvatar)
             {
-                var freeSpace = transform.parent;
+                var room = transform.parent;
                 var sway = Mathf.Sin(t * .43f) * .55f;
                 var speech = Mathf.Sin(t * 2.7f) * speechMotion * .65f;
-                chest.rotation = Quaternion.AngleAxis(Mathf.Sin(t * .61f) * .6f, freeSpace.up) * Quaternion.AngleAxis(sway, freeSpace.forward) * Quaternion.AngleAxis(breath * 1.05f + speech, freeSpace.right) * chest.rotation;
+                chest.rotation = Quaternion.AngleAxis(Mathf.Sin(t * .61f) * .6f, room.up) * Quaternion.AngleAxis(sway, room.forward) * Quaternion.AngleAxis(breath * 1.05f + speech, room.right) * chest.rotation;
                 foreach (var (shoulder, elbow, hand, target, pole, restingHand) in restingArms)
                 {
-                    var offset = freeSpace.up * (Mathf.Sin(t * .67f) * .003f);
-                    if (NewAvatar) offset += freeSpace.up * (Mathf.Sin(t * 1.8f) * speechMotion * .012f) + freeSpace.right * (Mathf.Sin(t * 1.15f) * speechMotion * .015f);
+                    var offset = room.up * (Mathf.Sin(t * .67f) * .003f);
+                    if (NewAvatar) offset += room.up * (Mathf.Sin(t * 1.8f) * speechMotion * .012f) + room.right * (Mathf.Sin(t * 1.15f) * speechMotion * .015f);
                     // Hands drift slightly up and down around their rest target. The extra speech
                     // motion only applies when clip data is present.
                     SolveArm(shoulder, elbow, hand, target + offset, pole);
-                    hand.rotation = Quaternion.AngleAxis(Mathf.Sin(t * 1.4f) * speechMotion * 2f, freeSpace.right) * restingHand;
+                    hand.rotation = Quaternion.AngleAxis(Mathf.Sin(t * 1.4f) * speechMotion * 2f, room.right) * restingHand;
                     if (NewAvatar) RelaxFingers(hand, hand.name.StartsWith("Left") ? "Left" : "Right", t);
                 }
             }
             UpdateGaze(Time.unscaledDeltaTime);
             if (ImportedAvatar)
             {
-                var head2 = Mathf.Sin(t * .83f) * .5f + Mathf.Sin(t * 3.1f) * speechMotion * 1.1f;
-                head.rotation = Quaternion.AngleAxis(head2, transform.parent.right) * head.rotation;
+                var nod = Mathf.Sin(t * .83f) * .5f + Mathf.Sin(t * 3.1f) * speechMotion * 1.1f;
+                head.rotation = Quaternion.AngleAxis(nod, transform.parent.right) * head.rotation;
             }
         }
         private void OnDestroy()
@@ -593,11 +593,11 @@ namespace HelResurrection
             var vertices = mesh.vertices;
             var weights = mesh.boneWeights;
             var uv = mesh.uv;
-            var mine = transform.parent;
+            var room = transform.parent;
             Matrix4x4 Pose(Transform bone, int i) => bone.localToWorldMatrix * mesh.bindposes[i];
-            var bones = skin.bones.Select(Pose).ToArray();
+            var bonePoses = skin.bones.Select(Pose).ToArray();
             var hip = Array.FindIndex(skin.bones, b => b.name == "Hips");
-            var hipPose = bones[hip].inverse;
+            var hipPose = bonePoses[hip].inverse;
             var legBone = new[] { ("LeftUpLeg", "LeftLeg", .030f), ("LeftLeg", "LeftFoot", .022f), ("RightUpLeg", "RightLeg", .048f), ("RightLeg", "RightFoot", .034f) };
             Vector3 BindPosition(string name)
             {
@@ -627,8 +627,8 @@ namespace HelResurrection
                 foreach (var item in new[] { (weight.boneIndex0, weight.weight0), (weight.boneIndex1, weight.weight1), (weight.boneIndex2, weight.weight2), (weight.boneIndex3, weight.weight3) })
                     if (item.Item2 > .5f && (skin.bones[item.Item1].name.Contains("Foot") || skin.bones[item.Item1].name.Contains("Toe"))) influenced = true;
                 if (influenced) continue;
-                var oldWorld = bones[weight.boneIndex0].MultiplyPoint3x4(vertices[i]) * weight.weight0 + bones[weight.boneIndex1].MultiplyPoint3x4(vertices[i]) * weight.weight1 + bones[weight.boneIndex2].MultiplyPoint3x4(vertices[i]) * weight.weight2 + bones[weight.boneIndex3].MultiplyPoint3x4(vertices[i]) * weight.weight3;
-                var local = mine.InverseTransformPoint(oldWorld);
+                var oldWorld = bonePoses[weight.boneIndex0].MultiplyPoint3x4(vertices[i]) * weight.weight0 + bonePoses[weight.boneIndex1].MultiplyPoint3x4(vertices[i]) * weight.weight1 + bonePoses[weight.boneIndex2].MultiplyPoint3x4(vertices[i]) * weight.weight2 + bonePoses[weight.boneIndex3].MultiplyPoint3x4(vertices[i]) * weight.weight3;
+                var local = room.InverseTransformPoint(oldWorld);
                 // Only vertices in front of z 16.15 and below y 1.75 in room space are moved.
                 if (local.z > 16.15f || local.y > 1.75f) continue;
                 // Pushes fabric back behind a slanted plane and up to a floor. Example: y 0.875
@@ -637,7 +637,7 @@ namespace HelResurrection
                 local.y = Mathf.Max(local.y, .43f);
                 // Converts back through the inverse hip matrix, so the new vertex sits correctly
                 // under the hip's skinning.
-                vertices[i] = hipPose.MultiplyPoint3x4(mine.TransformPoint(local));
+                vertices[i] = hipPose.MultiplyPoint3x4(room.TransformPoint(local));
                 // A moved vertex is rebound fully to the hips, so it no longer follows the legs.
                 weights[i] = new() { boneIndex0 = hip, weight0 = 1 };
                 RepairedDressVertices++;
@@ -653,29 +653,29 @@ namespace HelResurrection
             source.BakeMesh(baked);
             var vertices = baked.vertices;
             var uv = source.sharedMesh.uv;
-            var mine = transform.parent;
+            var room = transform.parent;
             var lining = new Vector2(.5f, .5f);
             var best = float.MaxValue;
             for (var i = 0; i < vertices.Length; i++)
             {
-                var p = mine.InverseTransformPoint(source.transform.TransformPoint(vertices[i]));
+                var p = room.InverseTransformPoint(source.transform.TransformPoint(vertices[i]));
                 // The search for the darkest texture patch is limited to vertices inside this
                 // room-space box.
                 if (Mathf.Abs(p.x) > .8f || p.y < 1.4f || p.y > 2.3f) continue;
                 float sample(float du, float dv) { var c = avatarTexture.GetPixelBilinear(uv[i].x + du, uv[i].y + dv); return (c.r + c.g + c.b) / 3; }
-                var dark = 0f;
-                var darkness = 0f;
+                var brightest = 0f;
+                var total = 0f;
                 for (var y = -2; y <= 2; y++)
                     for (var x = -2; x <= 2; x++)
                     {
                         var value = sample(x * .0075f, y * .01125f);
-                        dark = Mathf.Max(dark, value);
-                        darkness += value;
+                        brightest = Mathf.Max(brightest, value);
+                        total += value;
                     }
                 // A candidate is rejected if any sample in its 5×5 block is brighter than 0.28.
-                // Among the rest, the lowest total darkness wins.
-                if (dark > .28f || darkness >= best) continue;
-                best = darkness;
+                // Among the rest, the lowest total wins.
+                if (brightest > .28f || total >= best) continue;
+                best = total;
                 lining = uv[i];
             }
             UnityEngine.Object.Destroy(baked);
@@ -690,22 +690,22 @@ namespace HelResurrection
                     var angle = i * Mathf.PI * 2 / 24;
                     var r = rings[ring];
                     var local = new Vector3(Mathf.Sin(angle) * r.Item2, r.Item1 + .008f * Mathf.Cos(angle * 6), r.Item4 + Mathf.Cos(angle) * r.Item3);
-                    points.Add(transform.InverseTransformPoint(mine.TransformPoint(local)));
+                    points.Add(transform.InverseTransformPoint(room.TransformPoint(local)));
                     tex.Add(lining + new Vector2(Mathf.Sin(angle) * .015f, (ring - 1) * .018f));
                     if (ring == 0) continue;
                     var lower = (ring - 1) * 24 + i;
-                    var lower2 = (ring - 1) * 24 + (i + 1) % 24;
+                    var nextLower = (ring - 1) * 24 + (i + 1) % 24;
                     var upper = ring * 24 + i;
-                    var upper2 = ring * 24 + (i + 1) % 24;
-                    indices.AddRange(new[] { lower, lower2, upper, upper, lower2, upper2 });
+                    var nextUpper = ring * 24 + (i + 1) % 24;
+                    indices.AddRange(new[] { lower, nextLower, upper, upper, nextLower, nextUpper });
                 }
             var topIndex = points.Count;
-            points.Add(transform.InverseTransformPoint(mine.TransformPoint(new(0, 1.07f, 16.34f))));
+            points.Add(transform.InverseTransformPoint(room.TransformPoint(new(0, 1.07f, 16.34f))));
             tex.Add(lining);
             for (var i = 0; i < 24; i++)
                 indices.AddRange(new[] { topIndex, 48 + i, 48 + (i + 1) % 24 });
             var lowerIndex = points.Count;
-            points.Add(transform.InverseTransformPoint(mine.TransformPoint(new(0, 1.86f, 16.35f))));
+            points.Add(transform.InverseTransformPoint(room.TransformPoint(new(0, 1.86f, 16.35f))));
             tex.Add(lining);
             for (var i = 0; i < 24; i++)
                 indices.AddRange(new[] { lowerIndex, (i + 1) % 24, i });
@@ -730,9 +730,9 @@ namespace HelResurrection
         }
         private void BuildHangingSkirt(Material original)
         {
-            var space = transform.parent;
+            var room = transform.parent;
             // The seat height is the higher knee plus 0.26 in room space.
-            var sit = Mathf.Max(space.InverseTransformPoint(Bone("LeftLeg").position).y, space.InverseTransformPoint(Bone("RightLeg").position).y) + .26f;
+            var sit = Mathf.Max(room.InverseTransformPoint(Bone("LeftLeg").position).y, room.InverseTransformPoint(Bone("RightLeg").position).y) + .26f;
             var rings = new[] { (1.9f, 16.57f, .50f), (sit, 16.27f, .68f), (sit, 15.87f, .76f), (sit, 15.48f, .76f), (1.47f, 15.40f, .75f), (1.08f, 15.38f, .73f) };
             var positions = new List<Vector3>();
             var uv = new List<Vector2>();
@@ -747,7 +747,7 @@ namespace HelResurrection
                     // The outline is a parabola across the width, with a fold ripple in height on
                     // the upper rings and in depth on the lower ones.
                     var local = new Vector3(dimension * r.Item3, r.Item1 - .08f * dimension * dimension + (ring < 4 ? arc : 0), r.Item2 + (ring >= 3 ? arc : 0));
-                    positions.Add(transform.InverseTransformPoint(space.TransformPoint(local)));
+                    positions.Add(transform.InverseTransformPoint(room.TransformPoint(local)));
                     uv.Add(new(column / (columns - 1f), ring / (rings.Length - 1f)));
                     if (ring == 0 || column == 0) continue;
                     var i = ring * columns + column;
@@ -767,7 +767,7 @@ namespace HelResurrection
             var skirt = new GameObject("HelHangingSkirt", typeof(MeshFilter), typeof(MeshRenderer));
             skirt.transform.SetParent(transform, false);
             skirt.GetComponent<MeshFilter>().sharedMesh = mesh;
-            var stone = space.GetComponentsInChildren<Renderer>().First(r => r.name == "ThroneSeat");
+            var stone = room.GetComponentsInChildren<Renderer>().First(r => r.name == "ThroneSeat");
             var skirtMaterial = Material(stone.sharedMaterial, new(.28f, .29f, .34f));
             skirtMaterial.mainTexture = Texture2D.whiteTexture;
             skirtMaterial.DisableKeyword("_NORMALMAP");
@@ -787,13 +787,13 @@ namespace HelResurrection
         {
             var normal = (Bone(side + "HandMiddle1").position - hand.position);
             normal = Vector3.Cross(normal.normalized, -transform.parent.up);
-            var normal2 = normal.normalized;
+            var axis = normal.normalized;
             foreach (var finger in new[] { "Index", "Middle", "Ring", "Pinky" })
                 for (var i = 1; i <= 3; i++)
                 {
                     var bone = Bone(side + "Hand" + finger + i);
                     var curl = (i == 1 ? 8f : i == 2 ? 9f : 5f) + (i == 1 ? Mathf.Sin(time * .8f) * 1.3f + Mathf.Sin(time * 1.5f) * speechMotion * 2.0f : 0);
-                    bone.rotation = Quaternion.AngleAxis(curl, normal2) * bone.rotation;
+                    bone.rotation = Quaternion.AngleAxis(curl, axis) * bone.rotation;
                 }
         }
         private void PrepareFace()
@@ -871,7 +871,7 @@ namespace HelResurrection
         public float GazePitch { get; private set; }
         private void UpdateGaze(float delta)
         {
-            var mine = transform.parent;
+            var room = transform.parent;
             GazeTarget = Player.GetAllPlayers()
                 .Where(player => player && !player.IsDead() && (player.transform.position - head.position).sqrMagnitude <= 64)
                 .OrderBy(player => (player.transform.position - head.position).sqrMagnitude)
@@ -881,11 +881,11 @@ namespace HelResurrection
             if (GazeTarget)
             {
                 var local = GazeTarget.GetEyePoint() - head.position;
-                var horizontal = Vector3.ProjectOnPlane(local, mine.up);
-                // Yaw is measured from the direction the figure faces, -mine.forward, and limited
+                var horizontal = Vector3.ProjectOnPlane(local, room.up);
+                // Yaw is measured from the direction the figure faces, -room.forward, and limited
                 // to ±35°. Pitch is limited to -14° to +10°.
-                yaw = Mathf.Clamp(Vector3.SignedAngle(-mine.forward, horizontal, mine.up), -35, 35);
-                pitch = Mathf.Clamp(Mathf.Atan2(Vector3.Dot(local, mine.up), horizontal.magnitude) * Mathf.Rad2Deg, -14, 10);
+                yaw = Mathf.Clamp(Vector3.SignedAngle(-room.forward, horizontal, room.up), -35, 35);
+                pitch = Mathf.Clamp(Mathf.Atan2(Vector3.Dot(local, room.up), horizontal.magnitude) * Mathf.Rad2Deg, -14, 10);
             }
             // A long frame advances the gaze by at most 0.05 s worth of turning, so after a hitch
             // the head does not snap.
@@ -893,7 +893,7 @@ namespace HelResurrection
             GazeYaw = Mathf.MoveTowardsAngle(GazeYaw, yaw, 25 * smoothing);
             GazePitch = Mathf.MoveTowardsAngle(GazePitch, pitch, 15 * smoothing);
             var restingHead = head.parent.rotation * headRest;
-            head.rotation = Quaternion.AngleAxis(GazeYaw, mine.up) * Quaternion.AngleAxis(GazePitch, mine.right) * restingHead;
+            head.rotation = Quaternion.AngleAxis(GazeYaw, room.up) * Quaternion.AngleAxis(GazePitch, room.right) * restingHead;
         }
 
         public bool ImportedAvatar { get; private set; }
