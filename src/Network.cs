@@ -120,9 +120,9 @@ return;
 Session session;if(!Sessions.TryGetValue(gid,out session))return;
 if(action==4&&d==session.Dead){End(session,false);return;}
 if(action==5&&d==session.Helper){Release(session,true);return;}
-ZDO eligibleGrave;
+ZDO waitingSoul;
 // From here on the sender is a living helper, never the dead player of this session.
-if(!Eligible(grave,out eligibleGrave)||dead.GetBool(ZDOVars.s_dead,false)||d==session.Dead)return;
+if(!Eligible(grave,out waitingSoul)||dead.GetBool(ZDOVars.s_dead,false)||d==session.Dead)return;
 float now=Time.unscaledTime;
 if(action==1){
 // Praying requires standing within 4 units of the grave.
